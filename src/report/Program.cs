@@ -52,7 +52,7 @@ namespace report
                     foreach (string key in leftName) { uniOut.Add(key, (ushort)0); }
                     foreach (string b in bottom)
                     {
-                        int indexS = b.IndexOf('_');
+                        int indexS = b.LastIndexOf('_');
                         if (indexS > 0)
                         {
                             string spShort = b.Substring(0, indexS);
