@@ -12,10 +12,11 @@ namespace report.Tests
         private string Input { get { return IO.Path.Combine(dir, "tree.nwk"); } }
         private string Output { get { return IO.Path.Combine(dir, "out.txt"); } }
 
-        private int Run(string tree, string args, out string printed)
+        private int Run(string tree, string args, out string printed, string locale = null)
         {
             if (tree != null) IO.File.WriteAllText(Input, tree);
             ProcessStartInfo start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            if (locale != null) start.Environment["LC_ALL"] = locale;
             start.ArgumentList.Add(IO.Path.Combine(AppContext.BaseDirectory, "represent.dll"));
             foreach (string a in args.Split(' '))
             {
@@ -34,11 +35,14 @@ namespace report.Tests
             IO.Directory.Delete(dir, true);
         }
 
-        [Fact]
-        public void WritesOneToOneOrthologs()
+        [Theory]
+        [InlineData("(((Homo_sapiens_1:0.1,Pan_troglodytes_1:0.1):0.2,(Homo_sapiens_2:0.15,Pan_troglodytes_2:0.12):0.2):0.1,Mus_musculus_1:0.3);", "Mus_musculus", null)]
+        // a comma decimal separator in the machine's locale
+        [InlineData("(((Homo_sapiens_1:0.1,Pan_troglodytes_1:0.1):0.2,(Homo_sapiens_2:0.15,Pan_troglodytes_2:0.12):0.2):0.1,Mus_musculus_1:0.3);", "Mus_musculus", "fr_FR.UTF-8")]
+        public void WritesOneToOneOrthologs(string tree, string outgroup, string locale)
         {
             string printed;
-            int code = Run("(((Homo_sapiens_1:0.1,Pan_troglodytes_1:0.1):0.2,(Homo_sapiens_2:0.15,Pan_troglodytes_2:0.12):0.2):0.1,Mus_musculus_1:0.3);", "IN OUT Mus_musculus", out printed);
+            int code = Run(tree, "IN OUT " + outgroup, out printed, locale);
             Assert.Equal(0, code);
             Assert.Equal(new string[] { "Homo_sapiens_1", "Pan_troglodytes_1", "Mus_musculus_1" }, IO.File.ReadAllLines(Output));
         }

@@ -152,7 +152,7 @@ namespace report
                     {
                         upper.Add(up[i].ToString());
                         bottom.Add(spl[0].Trim());
-                        length.Add(double.Parse(spl[1].Trim()));
+                        length.Add(double.Parse(spl[1].Trim(), System.Globalization.CultureInfo.InvariantCulture));
                     }
                     else
                     {
