@@ -666,9 +666,9 @@ namespace report
                                         }
                                         selected.Remove(adopted);
                                         {
-                                            HashSet<string> shearedNodes = new HashSet<string>();
                                             foreach (string sl in selected)
                                             {
+                                                HashSet<string> shearedNodes = new HashSet<string>();
                                                 foreach (KeyValuePair<string, List<string>> kv in paths)
                                                 {
                                                     if (kv.Value.Contains(sl))
