@@ -41,6 +41,8 @@ namespace report.Tests
         [InlineData("(((Homo_sapiens_1:0.1,Pan_troglodytes_1:0.1):0.2,(Homo_sapiens_2:0.15,Pan_troglodytes_2:0.12):0.2):0.1,Mus_musculus_1:0.3);", "Mus_musculus", "fr_FR.UTF-8")]
         // paralogs in three subclades, two of them pruned
         [InlineData("(((Homo_sapiens_1:0.1,Pan_troglodytes_1:0.1):0.1,(Homo_sapiens_2:0.1,Pan_troglodytes_2:0.1):0.2,(Homo_sapiens_3:0.1,Pan_troglodytes_3:0.1):0.3):0.1,Mus_musculus_1:0.3);", "Mus_musculus", null)]
+        // two unary nodes in a row
+        [InlineData("((((Homo_sapiens_1:0.1):0.1):0.1,(Pan_troglodytes_1:0.1,Pan_troglodytes_2:0.2):0.1):0.1,Mus_musculus_1:0.3);", "Mus_musculus", null)]
         public void WritesOneToOneOrthologs(string tree, string outgroup, string locale)
         {
             string printed;

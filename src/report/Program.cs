@@ -758,6 +758,7 @@ namespace report
                                 if (tags[k].Contains(s)) tags[k].Remove(s);
                             }
                             removed = true;
+                            break;
                         }
                     }
                 }
