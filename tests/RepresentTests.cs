@@ -36,17 +36,17 @@ namespace report.Tests
         }
 
         [Theory]
-        [InlineData("(((Homo_sapiens_1:0.1,Pan_troglodytes_1:0.1):0.2,(Homo_sapiens_2:0.15,Pan_troglodytes_2:0.12):0.2):0.1,Mus_musculus_1:0.3);", "Mus_musculus", null)]
+        [InlineData("(((Homo_sapiens_1:0.1,Pan_troglodytes_1:0.1):0.2,(Homo_sapiens_2:0.15,Pan_troglodytes_2:0.12):0.2):0.1,Mus_musculus_1:0.3);", null)]
         // a comma decimal separator in the machine's locale
-        [InlineData("(((Homo_sapiens_1:0.1,Pan_troglodytes_1:0.1):0.2,(Homo_sapiens_2:0.15,Pan_troglodytes_2:0.12):0.2):0.1,Mus_musculus_1:0.3);", "Mus_musculus", "fr_FR.UTF-8")]
+        [InlineData("(((Homo_sapiens_1:0.1,Pan_troglodytes_1:0.1):0.2,(Homo_sapiens_2:0.15,Pan_troglodytes_2:0.12):0.2):0.1,Mus_musculus_1:0.3);", "fr_FR.UTF-8")]
         // paralogs in three subclades, two of them pruned
-        [InlineData("(((Homo_sapiens_1:0.1,Pan_troglodytes_1:0.1):0.1,(Homo_sapiens_2:0.1,Pan_troglodytes_2:0.1):0.2,(Homo_sapiens_3:0.1,Pan_troglodytes_3:0.1):0.3):0.1,Mus_musculus_1:0.3);", "Mus_musculus", null)]
+        [InlineData("(((Homo_sapiens_1:0.1,Pan_troglodytes_1:0.1):0.1,(Homo_sapiens_2:0.1,Pan_troglodytes_2:0.1):0.2,(Homo_sapiens_3:0.1,Pan_troglodytes_3:0.1):0.3):0.1,Mus_musculus_1:0.3);", null)]
         // two unary nodes in a row
-        [InlineData("((((Homo_sapiens_1:0.1):0.1):0.1,(Pan_troglodytes_1:0.1,Pan_troglodytes_2:0.2):0.1):0.1,Mus_musculus_1:0.3);", "Mus_musculus", null)]
-        public void WritesOneToOneOrthologs(string tree, string outgroup, string locale)
+        [InlineData("((((Homo_sapiens_1:0.1):0.1):0.1,(Pan_troglodytes_1:0.1,Pan_troglodytes_2:0.2):0.1):0.1,Mus_musculus_1:0.3);", null)]
+        public void WritesOneToOneOrthologs(string tree, string locale)
         {
             string printed;
-            int code = Run(tree, "IN OUT " + outgroup, out printed, locale);
+            int code = Run(tree, "IN OUT Mus_musculus", out printed, locale);
             Assert.Equal(0, code);
             Assert.Equal(new string[] { "Homo_sapiens_1", "Pan_troglodytes_1", "Mus_musculus_1" }, IO.File.ReadAllLines(Output));
         }
