@@ -713,7 +713,7 @@ namespace report
                 }
                 if (paralogs_detection) paralogsDetection = true;
             }
-            private static void RemoveSingleNode(Dictionary<string, string> link, Dictionary<string, double> distance, Dictionary<string, List<string>> tags)
+            private static void RemoveSingleNode(Dictionary<string, string> link, Dictionary<string, double> distance, Dictionary<string, List<string>> paths)
             {
                 bool removed = true;
                 while (removed)
@@ -749,13 +749,13 @@ namespace report
                             distance.Remove(s);
                             distance[next] = increment;
                             List<string> keys = new List<string>();
-                            foreach (KeyValuePair<string, List<string>> kv in tags)
+                            foreach (KeyValuePair<string, List<string>> kv in paths)
                             {
                                 keys.Add(kv.Key);
                             }
                             foreach (string k in keys)
                             {
-                                if (tags[k].Contains(s)) tags[k].Remove(s);
+                                if (paths[k].Contains(s)) paths[k].Remove(s);
                             }
                             removed = true;
                             break;
