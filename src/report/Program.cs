@@ -523,16 +523,16 @@ namespace report
                                 List<string> path0 = paths[cluster[0]];
                                 for (int i = path0.Count - 1; 0 <= i; i--)
                                 {
-                                    bool someOut = true;
+                                    bool allContain = true;
                                     for (int j = 1; j < cluster.Count; j++)
                                     {
                                         if (!paths[cluster[j]].Contains(path0[i]))
                                         {
-                                            someOut = false;
+                                            allContain = false;
                                             break;
                                         }
                                     }
-                                    if (someOut)
+                                    if (allContain)
                                     {
                                         newNode = path0[i];
                                         break;
@@ -551,7 +551,7 @@ namespace report
                                 {
                                     //the clustered nodes are present in the same clade
                                     //reduce to a one to one orthologs
-                                    double maxL = double.MaxValue;
+                                    double minL = double.MaxValue;
                                     string adoptNode = null;
                                     foreach (string n in cluster)
                                     {
@@ -561,13 +561,13 @@ namespace report
                                         {
                                             calcL += distance[ths[i]];
                                         }
-                                        if (calcL < maxL)
+                                        if (calcL < minL)
                                         {
-                                            maxL = calcL;
+                                            minL = calcL;
                                             adoptNode = n;
                                         }
                                     }
-                                    distance[adoptNode] = maxL;
+                                    distance[adoptNode] = minL;
                                     link[adoptNode] = newNode;
                                     foreach (string n in cluster)
                                     {
