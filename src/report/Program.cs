@@ -49,7 +49,7 @@ namespace report
                     OneToOneFromTree.Newick2Pairwise(newickTree, out upper, out bottom, out length);
 
                     Dictionary<string, ushort> uniOut = new Dictionary<string, ushort>();
-                    foreach (string key in leftName) { uniOut.Add(key, (ushort)0); }
+                    foreach (string key in leftName) { uniOut.Add(key, 0); }
                     foreach (string b in bottom)
                     {
                         int indexS = b.LastIndexOf('_');
