@@ -306,7 +306,7 @@ namespace report
                     startNodes.Add(kv.Key);
                 }
                 //add node path
-                string earlisetNode = null;
+                string earliestNode = null;
                 bool first = true;
                 foreach (string sn in startNodes)
                 {
@@ -318,7 +318,7 @@ namespace report
                     }
                     if (first)
                     {
-                        earlisetNode = rt;
+                        earliestNode = rt;
                         first = false;
                     }
                 }
@@ -444,20 +444,20 @@ namespace report
                 if (!paralogs_detection && link.ContainsKey(MCA))
                 {
                     string mcaUp = link[MCA];
-                    if (!mcaUp.Equals(earlisetNode))
+                    if (!mcaUp.Equals(earliestNode))
                     {
-                        List<string> wayToMCA_ = new List<string>();
+                        List<string> wayToMCA = new List<string>();
                         string tmp = mcaUp;
-                        wayToMCA_.Add(tmp);
+                        wayToMCA.Add(tmp);
                         while (link.ContainsKey(tmp))
                         {
                             tmp = link[tmp];
-                            wayToMCA_.Add(tmp);
+                            wayToMCA.Add(tmp);
                         }
-                        for (int j = wayToMCA_.Count - 1; 1 <= j; j--)
+                        for (int j = wayToMCA.Count - 1; 1 <= j; j--)
                         {
-                            string lowerNode = wayToMCA_[j];
-                            string upperNode = wayToMCA_[j - 1];
+                            string lowerNode = wayToMCA[j];
+                            string upperNode = wayToMCA[j - 1];
                             if (link.ContainsKey(lowerNode)) link[lowerNode] = upperNode; else link.Add(lowerNode, upperNode);
                             double lengthL = distance[upperNode];
                             if (distance.ContainsKey(lowerNode)) distance[lowerNode] = lengthL; else distance.Add(lowerNode, lengthL);
@@ -467,9 +467,9 @@ namespace report
                         foreach (string nd in startNodes)
                         {
                             List<string> fromNode = paths[nd];
-                            for (int j = 1; j < wayToMCA_.Count; j++)
+                            for (int j = 1; j < wayToMCA.Count; j++)
                             {
-                                fromNode.Remove(wayToMCA_[j]);
+                                fromNode.Remove(wayToMCA[j]);
                             }
                             tmp = fromNode[0];
                             while (link.ContainsKey(tmp))
@@ -678,10 +678,10 @@ namespace report
                                                 }
                                                 foreach (string sh in shearedNodes)
                                                 {
-                                                    List<string> trimmering = paths[sh];
-                                                    for (int i = trimmering.Count - 1; 0 <= i; i--)
+                                                    List<string> trimmedPath = paths[sh];
+                                                    for (int i = trimmedPath.Count - 1; 0 <= i; i--)
                                                     {
-                                                        string node = trimmering[i];
+                                                        string node = trimmedPath[i];
                                                         if (link.ContainsKey(node)) link.Remove(node);
                                                         if (distance.ContainsKey(node)) distance.Remove(node);
                                                         if (node.Equals(sl)) break;
