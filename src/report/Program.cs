@@ -48,18 +48,18 @@ namespace report
 
                     OneToOneFromTree.Newick2Pairwise(newickTree, out upper, out bottom, out length);
 
-                    Dictionary<string, ushort> uniOut = new Dictionary<string, ushort>();
-                    foreach (string key in leftName) { uniOut.Add(key, 0); }
+                    Dictionary<string, ushort> outgroupCounts = new Dictionary<string, ushort>();
+                    foreach (string key in leftName) { outgroupCounts.Add(key, 0); }
                     foreach (string b in bottom)
                     {
                         int indexS = b.LastIndexOf('_');
                         if (indexS > 0)
                         {
                             string spShort = b.Substring(0, indexS);
-                            if (uniOut.ContainsKey(spShort)) uniOut[spShort]++;
+                            if (outgroupCounts.ContainsKey(spShort)) outgroupCounts[spShort]++;
                         }
                     }
-                    foreach (KeyValuePair<string, ushort> st in uniOut)
+                    foreach (KeyValuePair<string, ushort> st in outgroupCounts)
                     {
                         if (st.Value == 0)
                         {
@@ -556,10 +556,10 @@ namespace report
                                     foreach (string n in cluster)
                                     {
                                         double calcL = 0;
-                                        List<string> ths = paths[n];
-                                        for (int i = 1; i < ths.Count; i++)
+                                        List<string> path = paths[n];
+                                        for (int i = 1; i < path.Count; i++)
                                         {
-                                            calcL += distance[ths[i]];
+                                            calcL += distance[path[i]];
                                         }
                                         if (calcL < minL)
                                         {
@@ -618,7 +618,7 @@ namespace report
                                         }
                                     }
                                     bool throw_warning = false;
-                                    string this_is_caution = null;
+                                    string cautionSpecies = null;
                                     {
                                         //output warning for in/out group insertion
                                         foreach (string sl in selected)
@@ -626,11 +626,11 @@ namespace report
                                             if (tags.ContainsKey(sl))
                                             {
                                                 throw_warning = true;
-                                                this_is_caution = tags[sl];
+                                                cautionSpecies = tags[sl];
                                                 break;
                                             }
                                         }
-                                        if (throw_warning && !(left.Count == 1 && left.Contains(this_is_caution)) && !(spNodes.Count == 1 && spNodes.Contains(this_is_caution)))
+                                        if (throw_warning && !(left.Count == 1 && left.Contains(cautionSpecies)) && !(spNodes.Count == 1 && spNodes.Contains(cautionSpecies)))
                                         {
                                             //to detect invalid grouping outside the outgroup/inner species
                                             paralogs_detection = true;
