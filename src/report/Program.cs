@@ -168,7 +168,7 @@ namespace report
                 int firstBracketPos = 0;
                 int lastBracketPos = 0;
 
-                List<int> tempInt = null;
+                List<int> cladeNumbers = null;
                 List<int> startInt = null;
                 List<int> endInt = null;
 
@@ -188,13 +188,13 @@ namespace report
 
                             string sub = input.Substring(firstBracketPos + 1, i - firstBracketPos - 1);
                             topValue = SimpleFormat(topValue, sub, up, down);//recursive call
-                            if (tempInt == null)
+                            if (cladeNumbers == null)
                             {
-                                tempInt = new List<int>();
+                                cladeNumbers = new List<int>();
                                 startInt = new List<int>();
                                 endInt = new List<int>();
                             }
-                            tempInt.Add(topValue);
+                            cladeNumbers.Add(topValue);
                             startInt.Add(firstBracketPos);
                             endInt.Add(lastBracketPos);
                             firstBracketPos = 0;
@@ -202,13 +202,13 @@ namespace report
                         }
                     }
                 }
-                if (tempInt != null)
+                if (cladeNumbers != null)
                 {
-                    for (int i = tempInt.Count - 1; 0 <= i; i--)
+                    for (int i = cladeNumbers.Count - 1; 0 <= i; i--)
                     {
                         int st = startInt[i];
                         int ed = endInt[i];
-                        input = input.Substring(0, st) + tempInt[i].ToString() + input.Substring(ed + 1, input.Length - ed - 1);
+                        input = input.Substring(0, st) + cladeNumbers[i].ToString() + input.Substring(ed + 1, input.Length - ed - 1);
                     }
                 }
                 if (firstBracketPos != 0 && lastBracketPos == 0) throw new Exception("Some brackets are not paired");
